@@ -14,7 +14,7 @@ namespace MercCity
 {
   class GameWindow : Form
   {
-    const string AppVersion = "1.0.2";
+    const string AppVersion = Program.Version;
 
     const string DesktopScript = "(function () {\r\n  window.MERC_DESKTOP = '%VERSION%';\r\n  // The sign-in the app kept is the latest one (the page's storage can lag a few seconds behind a\r\n  // change): put it back if they differ. 'out' = signed out.\r\n  try {\r\n    var saved = '%AUTH%';\r\n    if (saved && location.origin.indexOf('http') === 0) {\r\n      if (saved === 'out') localStorage.removeItem('merc_auth');\r\n      else { var a = decodeURIComponent(escape(atob(saved))); if (localStorage.getItem('merc_auth') !== a) localStorage.setItem('merc_auth', a); }\r\n    }\r\n  } catch (err) {}\r\n  window.addEventListener('keydown', function (e) {\r\n    if (e.key === 'F11') { e.preventDefault(); try { window.chrome.webview.postMessage('fullscreen'); } catch (err) {} }\r\n  }, true);\r\n})();";
 
