@@ -16,7 +16,7 @@ namespace MercCity
   {
     const string AppVersion = Program.Version;
 
-    const string DesktopScript = "(function () {\r\n  window.MERC_DESKTOP = '%VERSION%';\r\n  // The sign-in the app kept is the latest one (the page's storage can lag a few seconds behind a\r\n  // change): put it back if they differ. 'out' = signed out.\r\n  try {\r\n    var saved = '%AUTH%';\r\n    if (saved && location.origin.indexOf('http') === 0) {\r\n      if (saved === 'out') localStorage.removeItem('merc_auth');\r\n      else { var a = decodeURIComponent(escape(atob(saved))); if (localStorage.getItem('merc_auth') !== a) localStorage.setItem('merc_auth', a); }\r\n    }\r\n  } catch (err) {}\r\n  window.addEventListener('keydown', function (e) {\r\n    if (e.key === 'F11') { e.preventDefault(); try { window.chrome.webview.postMessage('fullscreen'); } catch (err) {} }\r\n  }, true);\r\n})();";
+    const string DesktopScript = "(function () {\r\n  window.MERC_DESKTOP = '%VERSION%';\r\n  // The sign-in the app kept is the latest one (the page's storage can lag a few seconds behind a\r\n  // change): put it back if they differ. 'out' = signed out.\r\n  try {\r\n    var saved = '%AUTH%';\r\n    if (saved && location.origin === '%ORIGIN%') {\r\n      if (saved === 'out') localStorage.removeItem('merc_auth');\r\n      else { var a = decodeURIComponent(escape(atob(saved))); if (localStorage.getItem('merc_auth') !== a) localStorage.setItem('merc_auth', a); }\r\n    }\r\n  } catch (err) {}\r\n  window.addEventListener('keydown', function (e) {\r\n    if (e.key === 'F11') { e.preventDefault(); try { window.chrome.webview.postMessage('fullscreen'); } catch (err) {} }\r\n  }, true);\r\n})();";
 
     readonly string site;
     readonly bool dev;
@@ -156,7 +156,7 @@ namespace MercCity
     {
       var core = web.CoreWebView2;
       if (pageScriptId != null) core.RemoveScriptToExecuteOnDocumentCreated(pageScriptId);
-      string combined = DesktopScript.Replace("%VERSION%", AppVersion).Replace("%AUTH%", SavedAuth64());
+      string combined = DesktopScript.Replace("%VERSION%", AppVersion).Replace("%AUTH%", SavedAuth64()).Replace("%ORIGIN%", SiteOrigin());
       pageScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(combined);
     }
 
@@ -315,7 +315,9 @@ namespace MercCity
     {
       string msg = e.TryGetWebMessageAsString();
       if (msg == "fullscreen") { SetFullscreen(!fullscreen); return; }
-      if (msg != null && msg.StartsWith("auth:")) { SaveAuth(msg.Substring(5)); return; }
+      // Only the site's own pages may change the kept sign-in.
+      Uri u;
+      if (msg != null && msg.StartsWith("auth:") && Uri.TryCreate(e.Source, UriKind.Absolute, out u) && u.GetLeftPart(UriPartial.Authority) == SiteOrigin()) { SaveAuth(msg.Substring(5)); return; }
     }
   }
 }

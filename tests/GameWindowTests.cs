@@ -98,6 +98,18 @@ namespace MercCity
     }
 
     [Fact]
+    public void PagesOfAnotherOriginNeitherGetNorChangeTheSignIn()
+    {
+      Directory.CreateDirectory(data);
+      File.WriteAllText(Path.Combine(data, "auth.json"), "{\"name\":\"Ann\"}");
+      var other = new Site("/game.html", "<title>website</title>");
+      var w = WaitTitle(Open(new Site(), url: other.Url + "/play/index.html"), SignedOut);
+      Press(w, Keys.S);
+      WaitTitle(w, "website");
+      Assert.Equal("{\"name\":\"Ann\"}", File.ReadAllText(Path.Combine(data, "auth.json")));
+    }
+
+    [Fact]
     public void FullscreenFollowsThePageAndF11()
     {
       var w = WaitTitle(Open(new Site()), SignedOut);

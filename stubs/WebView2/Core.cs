@@ -66,6 +66,7 @@ namespace Microsoft.Web.WebView2.Core
   public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
   {
     internal string Message;
+    public string Source { get; internal set; }
     public string TryGetWebMessageAsString() { return Message; }
   }
 
@@ -188,10 +189,10 @@ function __key(k) { var p = false, e = { key: k, preventDefault: function () { p
       view.Text = Regex.Replace(Regex.Replace(body, @"[ \t\r]+", " "), @"\s*\n\s*", "\n").Trim();
       SetTitle(WebUtility.HtmlDecode(Regex.Match(html, @"(?is)<title>(.*?)</title>").Groups[1].Value.Trim()));
 
-      string origin = uri == null ? "null" : uri.GetLeftPart(UriPartial.Authority);
+      string origin = uri == null ? "null" : uri.GetLeftPart(UriPartial.Authority), href = uri == null ? "about:blank" : uri.AbsoluteUri;
       engine = new Engine();
       engine.SetValue("__origin", origin);
-      engine.SetValue("__href", uri == null ? "about:blank" : uri.AbsoluteUri);
+      engine.SetValue("__href", href);
       engine.SetValue("__title", DocumentTitle);
       engine.SetValue("__retitle", new Action<string>(SetTitle));
       engine.SetValue("__get", new Func<string, string>(k => storage.ContainsKey(origin + " " + k) ? storage[origin + " " + k] : null));
@@ -199,7 +200,7 @@ function __key(k) { var p = false, e = { key: k, preventDefault: function () { p
       engine.SetValue("__del", new Action<string>(k => storage.Remove(origin + " " + k)));
       engine.SetValue("atob", new Func<string, string>(s => Encoding.GetEncoding(28591).GetString(Convert.FromBase64String(s))));
       engine.SetValue("__full", new Action<bool>(SetFullscreen));
-      engine.SetValue("__post", new Action<string>(m => Later(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Message = m }))));
+      engine.SetValue("__post", new Action<string>(m => Later(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs { Message = m, Source = href }))));
       engine.SetValue("__open", new Action<string>(u => Later(() => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = Resolve(u) }))));
       engine.SetValue("__go", new Action<string>(u => Navigate(Resolve(u))));
       Run(Window);
