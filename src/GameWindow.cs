@@ -86,11 +86,10 @@ namespace MercCity
 
       status.Text = "MERC CITY\n\n" + (update && current != "" ? "Updating to " + version + "..." : "Loading...");
 
-      CoreWebView2Environment env;
       try
       {
         var opts = new CoreWebView2EnvironmentOptions("--ignore-gpu-blocklist --enable-gpu-rasterization --enable-zero-copy --disable-background-timer-throttling --disable-renderer-backgrounding --disable-backgrounding-occluded-windows --autoplay-policy=no-user-gesture-required --force_high_performance_gpu", null, null);
-        env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "WebView2"), opts);
+        var env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(dataDir, "WebView2"), opts);
         await web.EnsureCoreWebView2Async(env);
       }
       catch (Exception ex)
@@ -121,7 +120,7 @@ namespace MercCity
       core.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; OpenExternal(e.Uri); };
       core.ContainsFullScreenElementChanged += delegate { SetFullscreen(core.ContainsFullScreenElement); };
       core.DocumentTitleChanged += delegate { Text = string.IsNullOrEmpty(core.DocumentTitle) ? "Merc City" : core.DocumentTitle; };
-      core.WebMessageReceived += new EventHandler<CoreWebView2WebMessageReceivedEventArgs>(OnWebMessage);
+      core.WebMessageReceived += OnWebMessage;
       // The page's login lib sends the player to game.html after sign-in; that's the website's page, so instead
       // of it we drop them back into the game folder (which remembers their login).
       core.NavigationStarting += delegate(object s, CoreWebView2NavigationStartingEventArgs e)
@@ -253,8 +252,7 @@ namespace MercCity
         req.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
         req.UserAgent = "MercCityDesktop/" + AppVersion;
         var work = req.GetResponseAsync();
-        var resp = await Task.WhenAny(work, Task.Delay(6000));
-        if (resp != work)
+        if (await Task.WhenAny(work, Task.Delay(6000)) != work)
         {
           req.Abort();
           return null;
