@@ -155,8 +155,8 @@ namespace MercCity
     {
       var core = web.CoreWebView2;
       if (pageScriptId != null) core.RemoveScriptToExecuteOnDocumentCreated(pageScriptId);
-      string combined = DesktopScript.Replace("%VERSION%", AppVersion).Replace("%AUTH%", SavedAuth64()).Replace("%ORIGIN%", SiteOrigin());
-      pageScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(combined);
+      string script = DesktopScript.Replace("%VERSION%", AppVersion).Replace("%AUTH%", SavedAuth64()).Replace("%ORIGIN%", SiteOrigin());
+      pageScriptId = await core.AddScriptToExecuteOnDocumentCreatedAsync(script);
     }
 
     string AuthFile() { return Path.Combine(dataDir, "auth.json"); }
